@@ -10,6 +10,8 @@ using ElleFen;
 using MelonLoader;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(SnitchMod.SnitchCore), "Snitch", "1.0.0", "ElleFen")]
+
 namespace SnitchMod;
 
 public sealed class SnitchCore : MelonMod
