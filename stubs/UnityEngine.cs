@@ -35,7 +35,8 @@ public class Component
     public Transform transform { get; } = new();
 }
 
-public enum KeyCode { None, A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z, LeftAlt, RightAlt, LeftShift, LeftControl }
+/// <summary>The keys the mod reads.</summary>
+public enum KeyCode { None, C, LeftAlt }
 
 public static class Input
 {

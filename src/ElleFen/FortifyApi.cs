@@ -32,8 +32,7 @@ internal static class FortifyApi
     /// </summary>
     public static void Init(MelonMod mod, string id, string name, string[] needs)
     {
-        var names = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetCustomAttribute<MelonInfoAttribute>()?.Name).ToList();
-        if (needs.FirstOrDefault(n => !names.Contains(n)) is { } missing) throw new InvalidOperationException($"{name} needs the mod {missing}");
+        if (needs.FirstOrDefault(n => !AppDomain.CurrentDomain.GetAssemblies().Any(a => a.GetCustomAttribute<MelonInfoAttribute>()?.Name == n)) is { } missing) throw new InvalidOperationException($"{name} needs the mod {missing}");
         _mod = mod;
         _id = id;
         LoadManager.Instance.onLoadComplete += () => _loaded = true;
