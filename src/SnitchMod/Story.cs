@@ -513,8 +513,10 @@ internal static partial class Story
         FortifyApi.Notify("Snitch", $"Someone tipped the cops off about the {S.Property}.");
         SnitchCore.Log?.Msg($"Snitch: the cops are coming to the {S.Property}.");
         // This follow-up is a delayed line, so a later Later call would replace it before it
-        // fires.
-        Later(60f, () => Text(Nelson, "Heard there was some commotion over your way. You alright, kid?"));
+        // fires. A line still pending here (a question asked late or again after a load) goes
+        // out with it instead of being replaced.
+        var pending = _send;
+        Later(60f, () => { pending?.Invoke(); Text(Nelson, "Heard there was some commotion over your way. You alright, kid?"); });
     }
 
     public static void Update()
