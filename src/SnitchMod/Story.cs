@@ -579,10 +579,9 @@ internal static partial class Story
         {
             try
             {
-                var json = d;
                 // State keeps its data in fields, so IncludeFields is needed here and in Save. Bad
                 // or empty data starts the story fresh.
-                S = JsonSerializer.Deserialize<State>(json, new JsonSerializerOptions { IncludeFields = true }) ?? new();
+                S = JsonSerializer.Deserialize<State>(d, new JsonSerializerOptions { IncludeFields = true }) ?? new();
             }
             catch { S = new(); }
         }
