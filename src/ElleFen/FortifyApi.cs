@@ -46,14 +46,14 @@ internal static class FortifyApi
     public static bool KeyHeld(KeyCode key) => Input.GetKey(key);
     public static bool KeyDown(KeyCode key) => Input.GetKeyDown(key);
 
-    static string File => Path.Combine(LoadManager.Instance.LoadedGameFolderPath, _id + ".json");
+    static string DataFile => Path.Combine(LoadManager.Instance.LoadedGameFolderPath, _id + ".json");
 
     public static void Frame()
     {
         if (!_loaded) return;
         _loaded = false;
         // A missing or unreadable file gives this save no data, as in a new game.
-        try { _data = System.IO.File.Exists(File) ? JsonSerializer.Deserialize<Dictionary<string, string>>(System.IO.File.ReadAllText(File)) ?? new() : new(); }
+        try { _data = File.Exists(DataFile) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(DataFile)) ?? new() : new(); }
         catch (Exception e) { _data = new(); _mod.LoggerInstance.Warning($"{_id}: the save's data couldn't be read ({e.Message})."); }
         DataReady = true;
         AfterLoad?.Invoke();
@@ -66,7 +66,7 @@ internal static class FortifyApi
     {
         if (!DataReady) return;
         BeforeSave?.Invoke();
-        System.IO.File.WriteAllText(File, JsonSerializer.Serialize(_data));
+        File.WriteAllText(DataFile, JsonSerializer.Serialize(_data));
     }
 
     public static string? GetData(string key) => _data.TryGetValue(key, out var value) ? value : null;
