@@ -90,8 +90,7 @@ internal static class TreeCut
                 // earlier clearings.
                 var bytes = new byte[e.clean.Length];
                 Buffer.BlockCopy(floats, 0, bytes, 0, bytes.Length);
-                var arr = new Il2CppStructArray<byte>(bytes);
-                e.tex.LoadRawTextureData(arr);
+                e.tex.LoadRawTextureData(new Il2CppStructArray<byte>(bytes));
                 e.tex.Apply(false, false);
             }
 
@@ -166,8 +165,7 @@ internal static class TreeCut
             foreach (var e in Textures.Values)
             {
                 if (e.tex == null) continue;
-                var arr = new Il2CppStructArray<byte>(e.clean);
-                e.tex.LoadRawTextureData(arr);
+                e.tex.LoadRawTextureData(new Il2CppStructArray<byte>(e.clean));
                 e.tex.Apply(false, false);
             }
         }
